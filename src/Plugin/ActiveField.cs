@@ -1,0 +1,22 @@
+using System;
+using BaseProtection.Core;
+using HarmonyLib;
+using Jotunn.Managers;
+using UnityEngine;
+using Component = UnityEngine.Component;
+using Math = System.Math;
+using Object = UnityEngine.Object;
+
+namespace BaseProtection.Plugin
+{
+    /// <summary>
+    /// One active field with its owner, geometry and vertices. GroupId defaults to empty.
+    /// </summary>
+    internal sealed class ActiveField
+    {
+        internal long OwnerId;
+        internal FieldGeometry Geometry;
+        internal Vector3[] Vertices;
+        internal string GroupId = "";
+    }
+}

@@ -1,0 +1,21 @@
+using System;
+using BaseProtection.Core;
+using HarmonyLib;
+using Jotunn.Managers;
+using UnityEngine;
+using Component = UnityEngine.Component;
+using Math = System.Math;
+using Object = UnityEngine.Object;
+
+namespace BaseProtection.Plugin
+{
+    /// <summary>
+    /// One outline to draw. IsDraft marks an unfinished link, and GroupId defaults to empty.
+    /// </summary>
+    internal sealed class FieldOutline
+    {
+        internal Point2[] Stones;
+        internal bool IsDraft;
+        internal string GroupId = "";
+    }
+}
