@@ -587,7 +587,7 @@ namespace BaseProtection.Core
                                 bool locationAllowsPlayerBase = false)
         {
             // Raids are always blocked and boss summons never. Location points block under Block,
-            // and under PlayerBaseCompatible unless the location allows a player base; any other
+            // and under MatchWorkbench unless the location allows a player base; any other
             // rule lets them through. Physical spawners block only under Block.
             switch (source)
             {
@@ -600,7 +600,7 @@ namespace BaseProtection.Core
                     return true;
                 case SpawnSource.LocationPoint:
                     return LocationPoints == LocationPointRule.Block ||
-                        (LocationPoints == LocationPointRule.PlayerBaseCompatible &&
+                        (LocationPoints == LocationPointRule.MatchWorkbench &&
                             !locationAllowsPlayerBase);
                 case SpawnSource.PhysicalSpawner:
                     return PhysicalSpawners == PhysicalSpawnerRule.Block;
