@@ -11,8 +11,7 @@ namespace BepInEx.Configuration
 {
     public abstract class AcceptableValueBase
     {
-        protected AcceptableValueBase(Type valueType) => ValueType = valueType;
-        public Type ValueType { get; }
+        protected AcceptableValueBase(Type valueType) { }
         public abstract object Clamp(object value);
         public abstract bool IsValid(object value);
         public abstract string ToDescriptionString();
@@ -24,12 +23,10 @@ namespace BepInEx.Configuration
         {
             Description = description;
             AcceptableValues = acceptableValues;
-            Tags = tags;
         }
 
         public string Description { get; }
         public AcceptableValueBase AcceptableValues { get; }
-        public object[] Tags { get; }
     }
 
     public sealed class SettingChangedEventArgs : EventArgs
@@ -82,8 +79,6 @@ namespace BepInEx.Configuration
         internal ConfigEntry(ConfigFile file, string section, string key, T defaultValue, ConfigDescription description)
             : base(file, section, key, typeof(T), defaultValue, description) => m_value = Clamp(defaultValue);
 
-        public event EventHandler SettingChanged;
-
         public T Value
         {
             get => m_value;
@@ -92,7 +87,6 @@ namespace BepInEx.Configuration
                 value = Clamp(value);
                 if (Equals(m_value, value)) return;
                 m_value = value;
-                SettingChanged?.Invoke(this, EventArgs.Empty);
                 ConfigFile.OnSettingChanged(this);
             }
         }

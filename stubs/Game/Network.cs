@@ -144,7 +144,8 @@ public class ZNet
     public ZNetPeer GetPeer(long uid) => m_peers.FirstOrDefault(peer => peer.m_uid == uid);
     public ZNetPeer GetServerPeer() => m_isServer ? null : m_peers.FirstOrDefault();
     public bool IsAdmin(string hostName) => m_adminList.Contains(hostName);
-    public bool LocalPlayerIsAdminOrHost() => m_isServer || m_adminList.Contains("local");
+    public bool m_localPlayerIsAdmin;
+    public bool LocalPlayerIsAdminOrHost() => m_isServer || m_localPlayerIsAdmin;
 
     /// <summary>
     /// The host's part: connects a peer. On a server the peer gets a character ZDO that it owns,

@@ -16,7 +16,7 @@ namespace SoftReferenceableAssets
 
         public void Register(string name, Object asset) => m_assets[name] = asset;
         internal Object Find(string name) => m_assets.TryGetValue(name, out var asset) ? asset : null;
-        public int HolderCount(string name) => m_holders.TryGetValue(name, out var count) ? count : 0;
+        internal int HolderCount(string name) => m_holders.TryGetValue(name, out var count) ? count : 0;
     }
 
     public struct SoftReference<T> where T : Object

@@ -177,7 +177,6 @@ namespace UnityEngine
     public class ParticleSystem : Component
     {
         private bool m_emitting = true;
-        public bool isEmitting => m_emitting;
         public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior) => m_emitting = false;
         public EmissionModule emission => new EmissionModule(this);
 
