@@ -158,6 +158,11 @@ public class FieldEffectsTests : PluginHost
         Assert.Equal((100f, 100f), (inside.GetHealth(), stone.GetHealth()));
         Assert.True(outside.GetHealth() < 100f);
         Assert.True(inside.m_noRoofWear);
+        var unsynced = At<WearNTear>(5f, 1f);
+        unsynced.gameObject.AddComponent<Piece>();
+        Frames(1);
+        Assert.Contains(Log, line => line.Contains("NullReferenceException"));
+        Assert.True(unsynced.m_noRoofWear);
 
         Plugin.PreventRainWearInFields.Value = false;
         Frames(10);

@@ -176,8 +176,8 @@ namespace UnityEngine
 
     public class ParticleSystem : Component
     {
-        private bool m_emitting = true;
-        public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior) => m_emitting = false;
+        /// <summary>No particles are simulated, so there is nothing to stop.</summary>
+        public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior) { }
         public EmissionModule emission => new EmissionModule(this);
 
         public struct EmissionModule
