@@ -44,7 +44,7 @@ public class FieldWorkflowTests : PluginHost
         Assert.Equal(group, Group(third));
 
         var far = Place(20f, 0f);
-        Use(stones[2 - 1]);
+        Use(stones[1]);
         Use(far);
         Assert.Equal("Stand beside the target stone to link it.", LastMessage);
         Assert.Equal("", Group(far));
