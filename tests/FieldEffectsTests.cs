@@ -87,13 +87,7 @@ public class FieldEffectsTests : PluginHost
         Frames(2);
         Assert.Equal(0, Count("Boar"));
 
-        var body = new ZPackage();
-        body.Write(0);
-        var snapshot = new ZPackage();
-        snapshot.Write(1);
-        snapshot.Write(1L);
-        snapshot.Write(body.GetArray());
-        FromPeer(ZNet.instance.GetServerPeer(), "BaseProtection.FieldSnapshot.v1", null, snapshot);
+        FromPeer(ZNet.instance.GetServerPeer(), "BaseProtection.FieldSnapshot.v1", null, Snapshot(1, body => body.Write(0)));
         Frames(1);
         Assert.Equal(2, Count("Boar"));
     }

@@ -98,18 +98,6 @@ public class OtherPlayersTests : PluginHost
         Assert.Equal(published + 3, Sent(peer.m_rpc, SnapshotRpc).Count);
     }
 
-    /// <summary>A snapshot package: protocol, revision and a body of fields.</summary>
-    private static ZPackage Snapshot(long revision, Action<ZPackage> body, int protocol = 1)
-    {
-        var fields = new ZPackage();
-        body(fields);
-        var pkg = new ZPackage();
-        pkg.Write(protocol);
-        pkg.Write(revision);
-        pkg.Write(fields.GetArray());
-        return pkg;
-    }
-
     private static Action<ZPackage> OneField(string group, long owner, params double[] coordinates) => pkg =>
     {
         pkg.Write(1);

@@ -132,6 +132,18 @@ public abstract class PluginHost : IDisposable
         ZRoutedRpc.instance.RPC_RoutedRPC(peer.m_rpc, pkg);
     }
 
+    /// <summary>A snapshot package: protocol, revision and a body of fields.</summary>
+    protected static ZPackage Snapshot(long revision, Action<ZPackage> body, int protocol = 1)
+    {
+        var fields = new ZPackage();
+        body(fields);
+        var pkg = new ZPackage();
+        pkg.Write(protocol);
+        pkg.Write(revision);
+        pkg.Write(fields.GetArray());
+        return pkg;
+    }
+
     /// <summary>The routed calls sent over a connection, by method, with their parameters.</summary>
     protected static List<ZPackage> Sent(ZRpc rpc, string method) => rpc.m_sent.Select(pkg =>
     {
