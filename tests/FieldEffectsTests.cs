@@ -96,24 +96,30 @@ public class FieldEffectsTests : PluginHost
     public void AFieldStandsInForTheWorkbenchWhenItsSettingIsOn()
     {
         StartWithField();
+        Object.Destroy(Workbench);
         var wall = WorkbenchPiece();
         MoveTo(5f, 0f);
-        Assert.False(Player.HaveRequirements(wall, Player.RequirementMode.CanBuild));
+        Assert.Null(Place(6f, 0f, wall));
+        Assert.Equal("Missing required station nearby", LastMessage);
 
         Plugin.FieldProvidesWorkbenchBuilding.Value = true;
-        Assert.True(Player.HaveRequirements(wall, Player.RequirementMode.CanBuild));
-        Hud.instance.SetupPieceInfo(StonePiece);
-        Assert.Equal("Runestone", Hud.instance.m_requirementItems[1].transform.Find("res_amount").GetComponent<TMPro.TMP_Text>().text);
-        var placed = Place(6f, 0f, wall);
+        var placed = Place(6f, 1f, wall);
+        Assert.Equal(new Vector3(6f, 0f, 1f), placed.transform.position);
+        Frames(1);
+        Assert.Equal("Runestone", StationRow());
         var id = Zdo(placed).m_uid;
         Assert.True(Player.UseRemove(placed.GetComponent<Piece>()));
+        Frames(1);
         Assert.Null(ZDOMan.instance.GetZDO(id));
 
         MoveTo(30f, 0f);
-        Assert.False(Player.HaveRequirements(wall, Player.RequirementMode.CanBuild));
-        Hud.instance.SetupPieceInfo(StonePiece);
-        Assert.Equal("None", Hud.instance.m_requirementItems[1].transform.Find("res_amount").GetComponent<TMPro.TMP_Text>().text);
+        Assert.Null(Place(30f, 0f, wall));
+        Frames(1);
+        Assert.Equal("None", StationRow());
     }
+
+    private static string StationRow() =>
+        Hud.instance.m_requirementItems[0].transform.Find("res_amount").GetComponent<TMPro.TMP_Text>().text;
 
     [Fact]
     public void EachStationSettingMatchesOnlyItsStationAndNeverUpgradesOrExtensions()
@@ -136,7 +142,7 @@ public class FieldEffectsTests : PluginHost
         Plugin.FieldProvidesArtisanTableBuilding.Value = true;
 
         Assert.Equal(new[] { true, false, false, false }, new[] { forgePiece, blackForgePiece, upgrade, extension }
-            .Select(p => Player.HaveRequirements(p, Player.RequirementMode.CanBuild)));
+            .Select(p => Place(6f, 0f, p) != null));
     }
 
     [Fact]

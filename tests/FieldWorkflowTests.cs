@@ -24,6 +24,8 @@ public class FieldWorkflowTests : PluginHost
         Plugin.MaxEdge.Value = 4f;
         Assert.Contains("<color=red>5.0 m / 4 m max</color>", hover.GetHoverText());
         Assert.Contains("Selected for next placement", first.GetComponent<RunestoneInteraction>().GetHoverText());
+        Assert.Equal("Linked Runestone (Loading)\nRunestone network data is loading",
+            Player.GetPlacementGhost().GetComponent<RunestoneInteraction>().GetHoverText());
     }
 
     [Fact]
@@ -87,25 +89,23 @@ public class FieldWorkflowTests : PluginHost
     }
 
     [Fact]
-    public void CtrlHeldGhostSnapsAlongSixteenDirectionsOrToACorner()
+    public void CtrlHeldPlacementSnapsAlongSixteenDirectionsOrToACorner()
     {
+        static void At(float x, float z, GameObject stone)
+        {
+            Assert.Equal(x, stone.transform.position.x, 3);
+            Assert.Equal(z, stone.transform.position.z, 3);
+        }
         Place(0f, 0f);
-        Player.SetupPlacementGhost(StonePiece);
-        var ghost = Player.GetPlacementGhost();
         Input.SetKey(KeyCode.LeftControl, true);
-        Player.UpdatePlacementGhost(new Vector3(10f, 0f, 1f));
-        Assert.Equal(10f, ghost.transform.position.x, 3);
-        Assert.Equal(0f, ghost.transform.position.z, 3);
+        At(10f, 0f, Place(10f, 1f));
+        Assert.DoesNotContain("Corner snapped", Messages);
 
-        Place(10f, 10f);
-        Player.UpdatePlacementGhost(new Vector3(10.4f, 0f, 0.6f));
-        Assert.Equal("Corner snapped", LastMessage);
-        Assert.Equal(10f, ghost.transform.position.x, 3);
-        Assert.Equal(0f, ghost.transform.position.z, 3);
+        At(10f, 10f, Place(10.4f, 10.6f));
+        Assert.Equal("Corner snapped", Messages[^2]);
 
         Input.SetKey(KeyCode.LeftControl, false);
-        Player.UpdatePlacementGhost(new Vector3(7f, 0f, 1f));
-        Assert.Equal(1f, ghost.transform.position.z, 3);
+        At(7f, 1f, Place(7f, 1f));
     }
 
     [Fact]

@@ -50,6 +50,7 @@ public class OtherPlayersTests : PluginHost
         WorkbenchPiece();
         var crossed = Draft((0f, 0f), (4f, 4f), (4f, 0f), (0f, 4f));
         RunestoneInteraction.ClearSelection();
+        Spawn("piece_workbench", 42f, 2f);
         var circle = Draft((40f, 0f), (44f, 0f));
         var peer = Peer();
 
@@ -245,6 +246,7 @@ public class OtherPlayersTests : PluginHost
             (own, Data(BaseProtectionPlugin.StonePrefabName, "injected")),
             (foreign, Data(BaseProtectionPlugin.StonePrefabName, "injected"))));
 
+        Frames(1);
         var made = ZDOMan.instance.GetZDO(own);
         Assert.Equal(("", -1, HostUid), (made.GetString("baseprotection_group", "?"), made.GetInt("baseprotection_order", 0), made.GetOwner()));
         Assert.Null(ZDOMan.instance.GetZDO(foreign));

@@ -25,6 +25,8 @@ public abstract class PluginHost : IDisposable
     protected readonly List<string> Log = new();
     protected readonly string ConfigPath = Path.Combine(Path.GetTempPath(), "baseprotection-tests", Guid.NewGuid().ToString("N"));
     protected Player Player = null!;
+    /// <summary>The workbench at the origin, which stones need in order to be placed.</summary>
+    protected GameObject Workbench = null!;
 
     protected PluginHost() => Application.logMessageReceived += OnLog;
 
@@ -46,6 +48,7 @@ public abstract class PluginHost : IDisposable
         beforeLoad?.Invoke();
         Chainloader.Start(typeof(Jotunn.Main).Assembly, typeof(BaseProtectionPlugin).Assembly);
         PrefabManager.RaiseVanillaPrefabsAvailable();
+        Workbench = Spawn("piece_workbench", 0f, 0f);
         Frames(1);
     }
 
@@ -57,7 +60,7 @@ public abstract class PluginHost : IDisposable
     protected void MoveTo(float x, float z) => Player.transform.position = new Vector3(x, 0f, z);
 
     protected GameObject Place(float x, float z, Piece? piece = null) =>
-        Player.PlacePiece(piece ?? StonePiece, new Vector3(x, 0f, z), Quaternion.identity);
+        Player.PlacePiece(piece ?? StonePiece, new Vector3(x, 0f, z));
 
     protected static ZDO Zdo(GameObject go) => go.GetComponent<ZNetView>().GetZDO();
 
@@ -117,12 +120,17 @@ public abstract class PluginHost : IDisposable
     }
 
     /// <summary>A package that a peer's connection delivers: a routed call to the host.</summary>
-    protected static void FromPeer(ZNetPeer peer, string method, long? claimedSender = null, params object[] args)
+    protected static void FromPeer(ZNetPeer peer, string method, long? claimedSender = null, params object[] args) =>
+        FromPeer(peer, ZDOID.None, method, claimedSender, args);
+
+    /// <summary>A routed call to the host, for the object of the target ZDO unless that is None.</summary>
+    protected static void FromPeer(ZNetPeer peer, ZDOID target, string method, long? claimedSender, params object[] args)
     {
         var data = new ZRoutedRpc.RoutedRPCData
         {
             m_senderPeerID = claimedSender ?? peer.m_uid,
             m_targetPeerID = ZNet.GetUID(),
+            m_targetZDO = target,
             m_methodHash = method.GetStableHashCode(),
             m_parameters = ZRoutedRpc.RoutedRPCData.Pack(args)
         };

@@ -29,6 +29,7 @@ public class RemovalTests : PluginHost
         var id = Zdo(stone).m_uid;
 
         Assert.True(Player.UseRemove(stone.GetComponent<Piece>()));
+        Frames(1);
 
         Assert.Null(ZDOMan.instance.GetZDO(id));
         Assert.Equal(10, Drop(new Vector3(3f, 0f, 3f))!.m_itemData.m_stack);
@@ -43,12 +44,14 @@ public class RemovalTests : PluginHost
         var orphan = PlaceBesideWorkbench(0f, 0f);
         Zdo(orphan).Set(ZDOVars.s_creator, 0L);
         Player.UseRemove(orphan.GetComponent<Piece>());
+        Frames(1);
         Assert.Equal(3, Drop(Vector3.zero)!.m_itemData.m_stack);
 
         ZoneSystem.instance.SetGlobalKey((GlobalKeys)24);
         var stone = PlaceBesideWorkbench(40f, 0f);
         var id = Zdo(stone).m_uid;
         Player.UseRemove(stone.GetComponent<Piece>());
+        Frames(1);
         Assert.Null(ZDOMan.instance.GetZDO(id));
         Assert.Null(Drop(new Vector3(40f, 0f, 0f)));
     }
@@ -58,17 +61,47 @@ public class RemovalTests : PluginHost
     {
         Start();
         var stone = Place(0f, 0f);
+        var wall = Place(3f, 0f, WorkbenchPiece());
+        var wallId = Zdo(wall).m_uid;
+        var peer = ZNet.instance.Connect(2L, 200L, new Vector3(1f, 0f, 0f), "peer");
         var wear = stone.GetComponent<WearNTear>();
         wear.Damage(new HitData { m_damage = 500f });
         Assert.False(wear.ApplyDamage(500f));
-        AccessRemove(wear);
+        foreach (var piece in new[] { stone, wall })
+            FromPeer(peer, Zdo(piece).m_uid, "RPC_Damage", null, new HitData { m_damage = 30f });
+        Assert.Equal(70f, wall.GetComponent<WearNTear>().GetHealth());
+        foreach (var piece in new[] { stone, wall })
+            FromPeer(peer, Zdo(piece).m_uid, "RPC_Remove", null, false);
         Frames(20);
         Assert.Equal(100f, wear.GetHealth());
         Assert.NotNull(Zdo(stone));
+        Assert.Null(ZDOMan.instance.GetZDO(wallId));
     }
 
-    private static void AccessRemove(WearNTear wear) =>
-        HarmonyLib.AccessTools.Method(typeof(WearNTear), "RPC_Remove").Invoke(wear, new object[] { 0L, false });
+    [Fact]
+    public void APeerRemovesItsOwnStoneAndAnAdminPeerAnotherPlayersStone()
+    {
+        Start();
+        var own = Place(0f, 0f);
+        var id = Zdo(own).m_uid;
+        Zdo(own).Set(ZDOVars.s_creator, 200L);
+        var other = Zdo(Place(0f, 10f)).m_uid;
+        var peer = ZNet.instance.Connect(2L, 200L, new Vector3(1f, 0f, 0f), "peer");
+        ZNet.instance.m_adminList.Add("admin");
+        var admin = ZNet.instance.Connect(3L, 300L, new Vector3(0f, 0f, 9f), "admin");
+
+        FromPeer(peer, RemoveRpc, null, id, 7L);
+        FromPeer(admin, RemoveRpc, null, other, 8L);
+        Frames(1);
+        Assert.Null(ZDOMan.instance.GetZDO(id));
+        Assert.Null(ZDOMan.instance.GetZDO(other));
+        Assert.Equal(10, Drop(Vector3.zero)!.m_itemData.m_stack);
+
+        Frames(310);
+        (ZDOID, long, bool, string) Result(ZPackage r) => (r.ReadZDOID(), r.ReadLong(), r.ReadBool(), r.ReadString());
+        Assert.Equal(new[] { (id, 7L, true, "") }, Sent(peer.m_rpc, RemoveResultRpc).Select(Result));
+        Assert.Equal(new[] { (other, 8L, true, "") }, Sent(admin.m_rpc, RemoveResultRpc).Select(Result));
+    }
 
     [Fact]
     public void APeerStandingTooFarIsDeniedAndANonOwnerIsRefused()
@@ -149,12 +182,14 @@ public class RemovalTests : PluginHost
         Spawn("piece_workbench", 2f, 2f);
         var stones = Field((0f, 0f), (4f, 0f), (2f, 4f));
         Player.UseRemove(stones[2].GetComponent<Piece>());
+        Frames(1);
 
         Assert.True(Active(stones[0]) && Active(stones[1]));
         Assert.Equal(new[] { 0, 1 }, stones.Take(2).Select(s => Zdo(s).GetInt("baseprotection_order", -1)));
         Assert.Equal("0,0;4,0", Zdo(stones[0]).GetString("baseprotection_shape", ""));
 
         Player.UseRemove(stones[1].GetComponent<Piece>());
+        Frames(1);
         Assert.Equal("", Group(stones[0]));
         Assert.False(Active(stones[0]));
     }
@@ -167,6 +202,7 @@ public class RemovalTests : PluginHost
         var stones = Field((0f, 0f), (4f, 0f), (4f, 4f), (0f, 4f));
         Plugin.MaxArea.Value = 5f;
         Player.UseRemove(stones[3].GetComponent<Piece>());
+        Frames(1);
 
         Assert.False(Active(stones[0]));
         Assert.Equal(Group(stones[0]), Group(stones[2]));

@@ -62,6 +62,7 @@ public class RulesTests : PluginHost
         Assert.Equal("This field is too close to another field.", LastMessage);
 
         Plugin.MaxFieldsPerPlayer.Value = 1;
+        Spawn("piece_workbench", 42f, 2f);
         var draft = Field((40f, 0f), (44f, 0f));
         Assert.Equal("You have reached your field limit.", LastMessage);
 

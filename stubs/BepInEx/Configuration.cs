@@ -29,11 +29,7 @@ namespace BepInEx.Configuration
         public AcceptableValueBase AcceptableValues { get; }
     }
 
-    public sealed class SettingChangedEventArgs : EventArgs
-    {
-        public SettingChangedEventArgs(ConfigEntryBase changedSetting) => ChangedSetting = changedSetting;
-        public ConfigEntryBase ChangedSetting { get; }
-    }
+    public sealed class SettingChangedEventArgs : EventArgs { }
 
     public abstract class ConfigEntryBase
     {
@@ -180,7 +176,7 @@ namespace BepInEx.Configuration
 
         internal void OnSettingChanged(ConfigEntryBase entry)
         {
-            SettingChanged?.Invoke(this, new SettingChangedEventArgs(entry));
+            SettingChanged?.Invoke(this, new SettingChangedEventArgs());
             if (!m_reloading) Save();
         }
     }

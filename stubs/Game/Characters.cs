@@ -45,6 +45,7 @@ public class Player : Humanoid
     private static readonly List<Player> s_players = new List<Player>();
     public long m_playerID;
     private GameObject m_placementGhost;
+    private Piece m_selectedPiece;
     private PieceTable m_buildPieces;
 
     protected override void Awake()
@@ -79,6 +80,7 @@ public class Player : Humanoid
     /// <summary>Selects a piece to place: a ghost of it follows the aim, with no ZDO.</summary>
     public void SetupPlacementGhost(Piece piece)
     {
+        m_selectedPiece = piece;
         if (m_placementGhost != null) Destroy(m_placementGhost);
         ZNetView.m_forceDisableInit = true;
         try { m_placementGhost = Instantiate(piece.gameObject, transform.position, Quaternion.identity); }
@@ -95,11 +97,22 @@ public class Player : Humanoid
     }
 
     public GameObject GetPlacementGhost() => m_placementGhost;
+    public Piece GetSelectedPiece() => m_selectedPiece;
 
-    /// <summary>Places a piece: the new object gets this player as creator, then OnPlaced.</summary>
-    public GameObject PlacePiece(Piece piece, Vector3 position, Quaternion rotation)
+    /// <summary>
+    /// The place action: the ghost follows the aim, and the piece goes where the ghost stands, if
+    /// its station is in range. The new object gets this player as creator, then OnPlaced.
+    /// </summary>
+    public GameObject PlacePiece(Piece piece, Vector3 aimPoint)
     {
-        var placed = Instantiate(piece.gameObject, position, rotation);
+        if (piece != m_selectedPiece || m_placementGhost == null) SetupPlacementGhost(piece);
+        if (!UpdatePlacementGhost(aimPoint)) return null;
+        if (!HaveRequirements(piece, RequirementMode.CanBuild))
+        {
+            MessageHud.instance?.ShowMessage(MessageHud.MessageType.Center, "$msg_missingstation", 0, null, false, false);
+            return null;
+        }
+        var placed = Instantiate(piece.gameObject, m_placementGhost.transform.position, m_placementGhost.transform.rotation);
         placed.GetComponent<Piece>()?.SetCreator(GetPlayerID());
         foreach (var component in placed.GetComponentsInChildren<IPlaced>()) component.OnPlaced();
         return placed;

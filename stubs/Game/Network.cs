@@ -85,6 +85,7 @@ public class ZPackage
             case ZDOID v: Write(v); break;
             case Vector3 v: Write(v); break;
             case ZPackage v: Write(v); break;
+            case HitData v: Write(v.m_damage); break;
             default: throw new ArgumentException("Cannot serialise " + value?.GetType());
         }
     }
@@ -93,7 +94,8 @@ public class ZPackage
         type == typeof(int) ? ReadInt() : type == typeof(long) ? ReadLong() : type == typeof(float) ? ReadSingle()
         : type == typeof(double) ? ReadDouble() : type == typeof(bool) ? ReadBool() : type == typeof(string) ? ReadString()
         : type == typeof(ZDOID) ? ReadZDOID() : type == typeof(Vector3) ? ReadVector3()
-        : type == typeof(ZPackage) ? (object)ReadPackage() : throw new ArgumentException("Cannot read " + type);
+        : type == typeof(ZPackage) ? (object)ReadPackage()
+        : type == typeof(HitData) ? new HitData { m_damage = ReadSingle() } : throw new ArgumentException("Cannot read " + type);
 }
 
 /// <summary>One connection. Packages sent over it are kept for the other side to read.</summary>
@@ -123,20 +125,24 @@ public class ZNetPeer
     public ZDOID m_characterID;
 }
 
-public class ZNet
+public class ZNet : MonoBehaviour
 {
     public static ZNet instance;
     private static long s_uid;
-    private readonly bool m_isServer;
+    private bool m_isServer;
     private readonly List<ZNetPeer> m_peers = new List<ZNetPeer>();
     public readonly HashSet<string> m_adminList = new HashSet<string>();
 
-    public ZNet(bool isServer, long uid)
+    /// <summary>The host's part: starts this process's network, as server or client, on the main object.</summary>
+    public static ZNet Create(GameObject main, bool isServer, long uid)
     {
-        instance = this;
-        m_isServer = isServer;
+        instance = main.AddComponent<ZNet>();
+        instance.m_isServer = isServer;
         s_uid = uid;
+        return instance;
     }
+
+    private void Update() => ZDOMan.instance?.Update(Time.deltaTime);
 
     public static long GetUID() => s_uid;
     public bool IsServer() => m_isServer;
@@ -175,22 +181,27 @@ public class ZRoutedRpc
 
     public ZRoutedRpc() => instance = this;
 
-    public void Register(string name, Action<long> f) => Add(name, f);
-    public void Register<T>(string name, Action<long, T> f) => Add(name, f);
-    public void Register<T, U>(string name, Action<long, T, U> f) => Add(name, f);
-    public void Register<T, U, V>(string name, Action<long, T, U, V> f) => Add(name, f);
-    public void Register<T, U, V, B>(string name, Action<long, T, U, V, B> f) => Add(name, f);
+    public void Register(string name, Action<long> f) => Add(m_functions, name, f);
+    public void Register<T>(string name, Action<long, T> f) => Add(m_functions, name, f);
+    public void Register<T, U>(string name, Action<long, T, U> f) => Add(m_functions, name, f);
+    public void Register<T, U, V>(string name, Action<long, T, U, V> f) => Add(m_functions, name, f);
+    public void Register<T, U, V, B>(string name, Action<long, T, U, V, B> f) => Add(m_functions, name, f);
 
-    private void Add(string name, Delegate f) =>
-        m_functions[name.GetStableHashCode()] = (f, f.Method.GetParameters().Skip(1).Select(p => p.ParameterType).ToArray());
+    internal static void Add(Dictionary<int, (Delegate Method, Type[] Parameters)> functions, string name, Delegate f) =>
+        functions[name.GetStableHashCode()] = (f, f.Method.GetParameters().Skip(1).Select(p => p.ParameterType).ToArray());
 
-    public void InvokeRoutedRPC(long targetPeerID, string methodName, params object[] parameters)
+    public void InvokeRoutedRPC(long targetPeerID, string methodName, params object[] parameters) =>
+        InvokeRoutedRPC(targetPeerID, ZDOID.None, methodName, parameters);
+
+    /// <summary>A call to a peer; with a target ZDO it goes to that object's ZNetView.</summary>
+    public void InvokeRoutedRPC(long targetPeerID, ZDOID targetZDO, string methodName, params object[] parameters)
     {
         var data = new RoutedRPCData
         {
             m_msgID = m_rpcMsgID++,
             m_senderPeerID = ZNet.GetUID(),
             m_targetPeerID = targetPeerID,
+            m_targetZDO = targetZDO,
             m_methodHash = methodName.GetStableHashCode(),
             m_parameters = RoutedRPCData.Pack(parameters)
         };
@@ -215,7 +226,9 @@ public class ZRoutedRpc
 
     private void Handle(RoutedRPCData data)
     {
-        if (!m_functions.TryGetValue(data.m_methodHash, out var function)) return;
+        var functions = data.m_targetZDO.IsNone() ? m_functions
+            : ZNetScene.instance?.FindInstance(data.m_targetZDO)?.GetComponent<ZNetView>()?.m_functions;
+        if (functions == null || !functions.TryGetValue(data.m_methodHash, out var function)) return;
         var args = new object[function.Parameters.Length + 1];
         args[0] = data.m_senderPeerID;
         var parameters = new ZPackage(data.m_parameters.GetArray());

@@ -27,7 +27,6 @@ public interface IPlaced
 public class Piece : MonoBehaviour
 {
     public string m_name = "";
-    public string m_description = "";
     public bool m_enabled = true;
     public Sprite m_icon;
     public bool m_targetNonPlayerBuilt = true;
@@ -43,7 +42,6 @@ public class Piece : MonoBehaviour
     {
         public ItemDrop m_resItem;
         public int m_amount = 1;
-        public bool m_recover = true;
     }
 }
 
@@ -77,7 +75,12 @@ public class WearNTear : MonoBehaviour
     public EffectList m_destroyedEffect = new EffectList();
     private ZNetView m_nview;
 
-    private void Awake() => m_nview = GetComponent<ZNetView>();
+    private void Awake()
+    {
+        m_nview = GetComponent<ZNetView>();
+        m_nview?.Register<bool>("RPC_Remove", RPC_Remove);
+        m_nview?.Register<HitData>("RPC_Damage", RPC_Damage);
+    }
 
     private void Update() => UpdateWear(Time.deltaTime);
 
@@ -96,7 +99,7 @@ public class WearNTear : MonoBehaviour
     public bool Remove(bool blockDrop = false)
     {
         if (!m_nview.IsValid()) return false;
-        RPC_Remove(ZNet.GetUID(), blockDrop);
+        m_nview.InvokeRPC("RPC_Remove", blockDrop);
         return true;
     }
 
@@ -107,7 +110,10 @@ public class WearNTear : MonoBehaviour
         Destroy();
     }
 
-    public void Damage(HitData hit) => RPC_Damage(ZNet.GetUID(), hit);
+    public void Damage(HitData hit)
+    {
+        if (m_nview.IsValid()) m_nview.InvokeRPC("RPC_Damage", hit);
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void RPC_Damage(long sender, HitData hit)

@@ -111,6 +111,12 @@ public class Hud : MonoBehaviour
         }
     }
 
+    private void Update()
+    {
+        var player = Player.m_localPlayer;
+        if (player != null && player.InPlaceMode() && player.GetSelectedPiece() != null) SetupPieceInfo(player.GetSelectedPiece());
+    }
+
     /// <summary>One row a resource, then the station row: the station's name, or none.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetupPieceInfo(Piece piece)

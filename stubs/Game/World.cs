@@ -56,7 +56,8 @@ public static class World
     private static Player Create(bool server, long uid, long playerId)
     {
         Engine.Reset();
-        new ZNet(server, uid);
+        var main = new GameObject("_GameMain");
+        ZNet.Create(main, server, uid);
         new ZRoutedRpc();
         new ZDOMan();
         new ZoneSystem();
@@ -65,7 +66,8 @@ public static class World
         new Localization();
         new ZInput();
         AssetBundleLoader.Instance = new AssetBundleLoader();
-        new GameObject("_GameMain").AddComponent<MessageHud>().gameObject.AddComponent<Hud>();
+        main.AddComponent<MessageHud>();
+        main.AddComponent<Hud>();
         CreateVanillaPrefabs();
         var go = Prefab("Player", typeof(ZNetView), typeof(Player));
         ZNetScene.instance.m_prefabs.Add(go);

@@ -86,6 +86,7 @@ public class ZDOMan
     public static ZDOMan instance;
     private readonly Dictionary<ZDOID, ZDO> m_objectsByID = new Dictionary<ZDOID, ZDO>();
     private uint m_nextUid = 2u;
+    private readonly List<ZDOID> m_destroySendList = new List<ZDOID>();
 
     public ZDOMan()
     {
@@ -107,13 +108,20 @@ public class ZDOMan
 
     public ZDO GetZDO(ZDOID id) => id.IsNone() ? null : m_objectsByID.TryGetValue(id, out var zdo) ? zdo : null;
 
-    /// <summary>Only the owner destroys; the destroy goes to everybody, this side included.</summary>
+    /// <summary>Only the owner destroys; the ID waits for the next frame update.</summary>
     public void DestroyZDO(ZDO zdo)
     {
-        if (!zdo.IsOwner()) return;
+        if (zdo.IsOwner()) m_destroySendList.Add(zdo.m_uid);
+    }
+
+    /// <summary>ZNet's frame update: the destroyed IDs go to everybody, this side included, as one batch.</summary>
+    public void Update(float dt)
+    {
+        if (m_destroySendList.Count == 0) return;
         var pkg = new ZPackage();
-        pkg.Write(1);
-        pkg.Write(zdo.m_uid);
+        pkg.Write(m_destroySendList.Count);
+        foreach (var uid in m_destroySendList) pkg.Write(uid);
+        m_destroySendList.Clear();
         ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.Everybody, "DestroyZDO", pkg);
     }
 
@@ -215,6 +223,7 @@ public class ZNetView : MonoBehaviour
     public static bool m_forceDisableInit;
     internal static ZDO m_initZDO;
     private ZDO m_zdo;
+    internal readonly Dictionary<int, (Delegate Method, Type[] Parameters)> m_functions = new Dictionary<int, (Delegate, Type[])>();
 
     private void Awake()
     {
@@ -235,6 +244,12 @@ public class ZNetView : MonoBehaviour
     }
 
     internal void ResetZDO() => m_zdo = null;
+
+    public void Register<T>(string name, Action<long, T> f) => ZRoutedRpc.Add(m_functions, name, f);
+
+    /// <summary>Calls a registered method on this object at the owner of its ZDO.</summary>
+    public void InvokeRPC(string method, params object[] parameters) =>
+        ZRoutedRpc.instance.InvokeRoutedRPC(m_zdo.GetOwner(), m_zdo.m_uid, method, parameters);
 
     public ZDO GetZDO() => m_zdo;
     public bool IsValid() => m_zdo != null;

@@ -32,14 +32,7 @@ namespace Jotunn.Utils
     [AttributeUsage(AttributeTargets.Class)]
     public sealed class NetworkCompatibilityAttribute : Attribute
     {
-        public NetworkCompatibilityAttribute(CompatibilityLevel enforceModOnClients, VersionStrictness enforceSameVersion)
-        {
-            EnforceModOnClients = enforceModOnClients;
-            EnforceSameVersion = enforceSameVersion;
-        }
-
-        public CompatibilityLevel EnforceModOnClients { get; }
-        public VersionStrictness EnforceSameVersion { get; }
+        public NetworkCompatibilityAttribute(CompatibilityLevel enforceModOnClients, VersionStrictness enforceSameVersion) { }
     }
 
     public static class ModCompatibility
@@ -83,7 +76,6 @@ namespace Jotunn.Configs
     {
         public string Item;
         public int Amount;
-        public bool Recover;
     }
 
     public class PieceConfig
@@ -96,7 +88,7 @@ namespace Jotunn.Configs
         public List<RequirementConfig> Requirements { get; } = new List<RequirementConfig>();
 
         public void AddRequirement(string item, int amount, bool recover) =>
-            Requirements.Add(new RequirementConfig { Item = item, Amount = amount, Recover = recover });
+            Requirements.Add(new RequirementConfig { Item = item, Amount = amount });
     }
 }
 
@@ -111,13 +103,11 @@ namespace Jotunn.Entities
             PiecePrefab = PrefabManager.Instance.CreateClonedPrefab(name, baseName);
             Piece = PiecePrefab.GetComponent<Piece>();
             Piece.m_name = pieceConfig.Name;
-            Piece.m_description = pieceConfig.Description;
             Piece.m_craftingStation = PrefabManager.Instance.GetPrefab(pieceConfig.CraftingStation)?.GetComponent<CraftingStation>();
             Piece.m_resources = pieceConfig.Requirements.Select(r => new Piece.Requirement
             {
                 m_resItem = PrefabManager.Instance.GetPrefab(r.Item)?.GetComponent<ItemDrop>(),
-                m_amount = r.Amount,
-                m_recover = r.Recover
+                m_amount = r.Amount
             }).ToArray();
         }
 
@@ -151,8 +141,7 @@ namespace Jotunn.Managers
                 m_container.SetActive(false);
             }
             var source = GetPrefab(baseName) ?? throw new ArgumentException("No prefab named " + baseName);
-            var clone = UnityEngine.Object.Instantiate(source);
-            clone.transform.SetParent(m_container.transform, false);
+            var clone = UnityEngine.Object.Instantiate(source, m_container.transform);
             clone.name = name;
             return clone;
         }

@@ -184,10 +184,10 @@ namespace UnityEngine
         {
             private readonly ParticleSystem m_system;
             internal EmissionModule(ParticleSystem system) => m_system = system;
-            public bool enabled { get => m_system.m_emissionEnabled; set => m_system.m_emissionEnabled = value; }
+            public bool enabled { get => m_system.emissionEnabled; set => m_system.emissionEnabled = value; }
         }
 
-        private bool m_emissionEnabled = true;
+        private bool emissionEnabled { get; set; } = true;
     }
 }
 

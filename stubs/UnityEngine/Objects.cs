@@ -41,24 +41,22 @@ namespace UnityEngine
             else obj.m_destroyed = true;
         }
 
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
+        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object =>
+            Instantiate(original, position, rotation, null);
+
+        /// <summary>A copy made inside the parent: under an inactive parent nothing of it wakes.</summary>
+        public static T Instantiate<T>(T original, Transform parent) where T : Object
         {
             var source = original is Component c ? c.gameObject : (GameObject)(Object)original;
-            var copy = GameObject.Clone(source, position, rotation);
+            return Instantiate(original, parent.position + parent.rotation * source.transform.localPosition,
+                parent.rotation * source.transform.localRotation, parent);
+        }
+
+        private static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object
+        {
+            var source = original is Component c ? c.gameObject : (GameObject)(Object)original;
+            var copy = GameObject.Clone(source, position, rotation, parent);
             return original is Component ? (T)(Object)copy.GetComponent(original.GetType()) : (T)(Object)copy;
-        }
-
-        public static T Instantiate<T>(T original) where T : Object
-        {
-            var source = original is Component c ? c.gameObject : (GameObject)(Object)original;
-            return Instantiate(original, source.transform.position, source.transform.rotation);
-        }
-
-        internal Object CloneRaw()
-        {
-            var copy = (Object)MemberwiseClone();
-            copy.m_id = ++s_nextId;
-            return copy;
         }
     }
 
@@ -147,11 +145,12 @@ namespace UnityEngine
         }
 
         /// <summary>Copies the hierarchy; references among the copied objects point at the copies.</summary>
-        internal static GameObject Clone(GameObject source, Vector3 position, Quaternion rotation)
+        internal static GameObject Clone(GameObject source, Vector3 position, Quaternion rotation, Transform parent)
         {
             var map = new Dictionary<Object, Object>();
             var copy = CloneTree(source, map);
             copy.name = source.name + "(Clone)";
+            copy.transform.SetParent(parent, false);
             copy.transform.position = position;
             copy.transform.rotation = rotation;
             foreach (var pair in map)
@@ -170,15 +169,27 @@ namespace UnityEngine
             copy.transform.localScale = source.transform.localScale;
             foreach (var component in source.m_components.Where(c => !(c is Transform) && !c.m_destroyed))
             {
-                var clone = (Component)component.CloneRaw();
+                var clone = (Component)Activator.CreateInstance(component.GetType(), true);
+                CopySerialized(component, clone);
                 clone.Attach(copy);
-                clone.m_awoken = false;
                 copy.m_components.Add(clone);
                 map[component] = clone;
             }
             foreach (Transform child in source.transform)
                 CloneTree(child.gameObject, map).transform.SetParent(copy.transform, false);
             return copy;
+        }
+
+        /// <summary>
+        /// Copies what Unity serialises: public fields, and the engine's own properties (the
+        /// stand-in's auto-properties). Other fields keep the values a new instance starts with.
+        /// </summary>
+        private static void CopySerialized(Component source, Component copy)
+        {
+            for (var type = source.GetType(); type != typeof(Component); type = type.BaseType)
+                foreach (var field in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                    if (field.IsPublic || field.IsDefined(typeof(System.Runtime.CompilerServices.CompilerGeneratedAttribute)))
+                        field.SetValue(copy, field.GetValue(source));
         }
 
         private static void Remap(Component component, Dictionary<Object, Object> map)
