@@ -98,10 +98,12 @@ public class RemovalTests : PluginHost
         Assert.Equal(10, Drop(Vector3.zero)!.m_itemData.m_stack);
 
         Frames(310);
-        (ZDOID, long, bool, string) Result(ZPackage r) => (r.ReadZDOID(), r.ReadLong(), r.ReadBool(), r.ReadString());
-        Assert.Equal(new[] { (id, 7L, true, "") }, Sent(peer.m_rpc, RemoveResultRpc).Select(Result));
-        Assert.Equal(new[] { (other, 8L, true, "") }, Sent(admin.m_rpc, RemoveResultRpc).Select(Result));
+        Assert.Equal(new[] { (id, 7L, true, "") }, Results(peer));
+        Assert.Equal(new[] { (other, 8L, true, "") }, Results(admin));
     }
+
+    private static (ZDOID, long, bool, string)[] Results(ZNetPeer peer) => Sent(peer.m_rpc, RemoveResultRpc)
+        .Select(r => (r.ReadZDOID(), r.ReadLong(), r.ReadBool(), r.ReadString())).ToArray();
 
     [Fact]
     public void APeerStandingTooFarIsDeniedAndANonOwnerIsRefused()
@@ -117,13 +119,11 @@ public class RemovalTests : PluginHost
         ZDOMan.instance.GetZDO(peer.m_characterID).SetPosition(new Vector3(1f, 0f, 0f));
         FromPeer(peer, RemoveRpc, null, id, 8L);
 
-        var results = Sent(peer.m_rpc, RemoveResultRpc)
-            .Select(r => (r.ReadZDOID(), r.ReadLong(), r.ReadBool(), r.ReadString())).ToArray();
         Assert.Equal(new[]
         {
             (id, 7L, false, "Move closer to the runestone and try again."),
             (id, 8L, false, "Only the stone owner or a server admin can remove it.")
-        }, results);
+        }, Results(peer));
         Assert.NotNull(ZDOMan.instance.GetZDO(id));
     }
 
