@@ -223,18 +223,18 @@ namespace BaseProtection.Core
             // Pressure is (effectRange - distance) / effectRange clamped to ±0.4. With range 8,
             // effectRange is 6: at distance 3 the raw 0.5 clamps to 0.4, at 6 it is 0, at 8 it is
             // -0.33, a slight inward pull.
-            double effectRange = (detectionRange * 0.75);
+            double effectRange = detectionRange * 0.75;
             double sidePressure = Math.Max(
                 -0.4,
                 Math.Min(0.4, (effectRange - boundaryDistance) / effectRange));
             double sidewaysX = outward.X * sidePressure + sideX * side;
-            double sidewardsZ = outward.Z * sidePressure + sideZ * side;
+            double sidewaysZ = outward.Z * sidePressure + sideZ * side;
             // Side and outward are orthogonal unit vectors, so the mix has length sqrt(1 + p²);
             // dividing makes the result unit length.
             double normaliser = Math.Sqrt(1.0 + sidePressure * sidePressure);
             direction = new Point2(
                 sidewaysX / normaliser,
-                sidewardsZ / normaliser);
+                sidewaysZ / normaliser);
             return true;
         }
 
@@ -445,13 +445,13 @@ namespace BaseProtection.Core
         }
         private static bool SegmentsIntersect(Point2 a, Point2 b, Point2 c, Point2 d)
         {
-            double ab = Cross(a, b, c);
-            double ac = Cross(a, b, d);
-            double cd = Cross(c, d, a);
-            double cb = Cross(c, d, b);
+            double sideC = Cross(a, b, c);
+            double sideD = Cross(a, b, d);
+            double sideA = Cross(c, d, a);
+            double sideB = Cross(c, d, b);
             // Strict crossing: each segment's ends lie on opposite sides of the other; touching or
             // collinear overlap falls through to the endpoint checks.
-            if (ab * ac < -Epsilon && cd * cb < -Epsilon) return true;
+            if (sideC * sideD < -Epsilon && sideA * sideB < -Epsilon) return true;
             return PointOnSegment(c, a, b) || PointOnSegment(d, a, b) ||
                 PointOnSegment(a, c, d) || PointOnSegment(b, c, d);
         }

@@ -41,24 +41,24 @@ namespace BaseProtection.Core
                 Math.Abs(selected.X - last.X) + Math.Abs(selected.Z - last.Z) < 1e-6)
                 return false;
 
-            const double edge = 2.0 * Math.PI / Directions;
+            const double step = 2.0 * Math.PI / Directions;
             double lastX = last.X - selected.X;
             double lastZ = last.Z - selected.Z;
             // Snap radius is 10% of maxSpan kept within [2, 5]: 30 gives 3, 10 gives 2, 80 gives
             // 5.
-            double sideLength = Math.Min(5.0, Math.Max(2.0, maxSpan * 0.1));
+            double snapRadius = Math.Min(5.0, Math.Max(2.0, maxSpan * 0.1));
             // The small margin keeps a corner lying exactly at the radius.
-            double bestDistanceSquared = sideLength * sideLength + 1e-9;
+            double bestDistanceSquared = snapRadius * snapRadius + 1e-9;
             bool found = false;
 
             for (int lastDirection = 0; lastDirection < Directions; lastDirection++)
             {
-                double lastUnitX = Math.Cos(lastDirection * edge);
-                double lastUnitZ = Math.Sin(lastDirection * edge);
+                double lastUnitX = Math.Cos(lastDirection * step);
+                double lastUnitZ = Math.Sin(lastDirection * step);
                 for (int otherDirection = 0; otherDirection < Directions; otherDirection++)
                 {
-                    double otherUnitX = Math.Cos(otherDirection * edge);
-                    double otherUnitZ = Math.Sin(otherDirection * edge);
+                    double otherUnitX = Math.Cos(otherDirection * step);
+                    double otherUnitZ = Math.Sin(otherDirection * step);
                     double determinant = lastUnitX * otherUnitZ - lastUnitZ * otherUnitX;
                     if (Math.Abs(determinant) < 1e-6) continue;
                     // Cramer's rule: the corner is selected + a·uLast and also last + b·uOther.
@@ -96,14 +96,14 @@ namespace BaseProtection.Core
             double bestDistanceSquared = double.PositiveInfinity;
             foreach (var draft in draftStones)
             {
-                Point2 drift;
-                if (!TrySnapCorner(selected, draft, candidate, maxSpan, out drift)) continue;
-                var dx = drift.X - candidate.X;
-                var dz = drift.Z - candidate.Z;
+                Point2 corner;
+                if (!TrySnapCorner(selected, draft, candidate, maxSpan, out corner)) continue;
+                var dx = corner.X - candidate.X;
+                var dz = corner.Z - candidate.Z;
                 var distanceSquared = dx * dx + dz * dz;
                 if (distanceSquared >= bestDistanceSquared) continue;
                 bestDistanceSquared = distanceSquared;
-                snapped = drift;
+                snapped = corner;
                 found = true;
             }
             return found;

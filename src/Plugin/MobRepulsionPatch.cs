@@ -41,22 +41,22 @@ internal static class MobRepulsionPatch
         // The margin ranges from 8 to 16. Example: radius 1.5 gives 9.5.
         float margin = DetectionDistance + Mathf.Clamp(character.GetRadius(), 0f, DetectionDistance);
         // The side is fixed by the instance ID's parity, so the same AI always turns the same way.
-        int rotation = (__instance.GetInstanceID() & 1) == 0 ? -1 : 1;
-        double best = double.PositiveInfinity;
+        int side = (__instance.GetInstanceID() & 1) == 0 ? -1 : 1;
+        double nearest = double.PositiveInfinity;
         Point2 replacement = direction;
         foreach (ActiveField field in FieldRegistry.ActiveFields)
         {
-            if (!field.Geometry.TrySteerOutside(current, direction, margin, rotation,
-                    out Point2 candidate, out double turn))
+            if (!field.Geometry.TrySteerOutside(current, direction, margin, side,
+                    out Point2 candidate, out double boundaryDistance))
                 continue;
-            // Across all fields, the candidate needing the smallest turn wins.
-            if (turn < best)
+            // Across all fields, the candidate for the nearest boundary wins.
+            if (boundaryDistance < nearest)
             {
-                best = turn;
+                nearest = boundaryDistance;
                 replacement = candidate;
             }
         }
-        if (double.IsPositiveInfinity(best))
+        if (double.IsPositiveInfinity(nearest))
             return;
         // The candidate is scaled by the original horizontal length, and the vertical part is
         // kept.
