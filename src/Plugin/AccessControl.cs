@@ -16,7 +16,7 @@ internal static class StoneAccess
     /// matches this value.
     /// </summary>
     internal static readonly int StonePrefabHash =
-        "piece_baseprotection_runestone".GetStableHashCode();
+        BaseProtectionPlugin.StonePrefabName.GetStableHashCode();
 
     internal static bool IsStoneZdo(ZDO zdo)
     {

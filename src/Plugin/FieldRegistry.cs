@@ -228,7 +228,7 @@ internal static class FieldRegistry
         int passes = 0;
         // The scan is resumable through index. The pass cap turns a scan that never finishes into
         // an exception instead of a hang.
-        while (!ZDOMan.instance.GetAllZDOsWithPrefabIterative("piece_baseprotection_runestone", stones, ref index))
+        while (!ZDOMan.instance.GetAllZDOsWithPrefabIterative(BaseProtectionPlugin.StonePrefabName, stones, ref index))
         {
             if (++passes > 4096)
                 throw new InvalidOperationException("Stone scan did not complete.");

@@ -913,7 +913,7 @@ internal static class NetworkCommands
     /// Stones are identified by the hash of their prefab name.
     /// </summary>
     private static bool IsStone(ZDO? zdo) =>
-        zdo != null && zdo.GetPrefab() == "piece_baseprotection_runestone".GetStableHashCode();
+        zdo != null && zdo.GetPrefab() == StoneAccess.StonePrefabHash;
 
     private static bool TryReadConsents(IReadOnlyList<ZDO> members, out HashSet<long> creators)
     {

@@ -138,9 +138,7 @@ namespace BaseProtection.Plugin
             {
                 var zdo = ZDOMan.instance.GetZDO(_selected);
                 if (zdo != null &&
-                    (zdo.GetPrefab() !=
-                        StringExtensionMethods.GetStableHashCode(
-                            "piece_baseprotection_runestone") ||
+                    (zdo.GetPrefab() != StoneAccess.StonePrefabHash ||
                      !IsOwnedBy(zdo, Player.m_localPlayer?.GetPlayerID() ?? 0L)))
                 {
                     ClearLinkSelection();
@@ -165,8 +163,7 @@ namespace BaseProtection.Plugin
             {
                 return;
             }
-            if (anchor.GetPrefab() !=
-                StringExtensionMethods.GetStableHashCode("piece_baseprotection_runestone"))
+            if (anchor.GetPrefab() != StoneAccess.StonePrefabHash)
             {
                 ClearAlignmentAnchor();
                 return;
@@ -492,9 +489,7 @@ namespace BaseProtection.Plugin
             }
             var selected = ZDOMan.instance.GetZDO(_selected);
             if (selected == null ||
-                selected.GetPrefab() !=
-                    StringExtensionMethods.GetStableHashCode(
-                        "piece_baseprotection_runestone"))
+                selected.GetPrefab() != StoneAccess.StonePrefabHash)
             {
                 return text;
             }

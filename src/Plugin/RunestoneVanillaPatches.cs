@@ -95,8 +95,7 @@ internal static class StoneDestroyedPatch
         if (ZNet.instance == null || !ZNet.instance.IsServer())
             return;
         var zdo = __instance.GetZDO(uid);
-        int prefab = "piece_baseprotection_runestone".GetStableHashCode();
-        if (zdo == null || zdo.GetPrefab() != prefab)
+        if (zdo == null || zdo.GetPrefab() != StoneAccess.StonePrefabHash)
             return;
         string group = zdo.GetString("baseprotection_group", "");
         NetworkCommands.OnStoneDestroying(uid);
@@ -159,7 +158,7 @@ internal static class StonePlacementAlignment
             (Input.GetKey(KeyCode.LeftControl) || Input.GetKey(KeyCode.RightControl)))
             if (ZoneSystem.instance != null &&
                 PlacementGhost.GetValue(player) is GameObject ghost &&
-                ghost.name.StartsWith("piece_baseprotection_runestone", StringComparison.Ordinal) &&
+                ghost.name.StartsWith(BaseProtectionPlugin.StonePrefabName, StringComparison.Ordinal) &&
                 RunestoneInteraction.TryGetAlignmentAnchors(out var anchor, out var group))
             {
                 var cursor = new Point2(position.x, position.z);
