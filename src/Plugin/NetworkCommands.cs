@@ -921,8 +921,8 @@ internal static class NetworkCommands
         if (members.Count == 0) return false;
         // All members must carry the identical consent string. Any mismatch counts as corrupt data
         // instead of being merged.
-        string encoded = members[0].GetString("baseprotection_consents", "");
-        if (members.Any(member => member.GetString("baseprotection_consents", "") != encoded))
+        string encoded = members[0].GetString(FieldRegistry.ConsentKey, "");
+        if (members.Any(member => member.GetString(FieldRegistry.ConsentKey, "") != encoded))
             return false;
         return CreatorConsent.TryParse(encoded, out creators);
     }
@@ -933,7 +933,7 @@ internal static class NetworkCommands
         foreach (var member in members)
         {
             member.SetOwner(ZNet.GetUID());
-            member.Set("baseprotection_consents", encoded);
+            member.Set(FieldRegistry.ConsentKey, encoded);
         }
     }
 
@@ -942,7 +942,7 @@ internal static class NetworkCommands
         foreach (var member in members)
         {
             member.SetOwner(ZNet.GetUID());
-            member.Set("baseprotection_active", 0);
+            member.Set(FieldRegistry.ActiveKey, 0);
         }
     }
 
@@ -954,7 +954,7 @@ internal static class NetworkCommands
     {
         MarkDraft(members);
         foreach (var member in members)
-            member.Set("baseprotection_consents", "");
+            member.Set(FieldRegistry.ConsentKey, "");
     }
 
     private static void OnConsent(long sender, ZDOID stoneId)
@@ -964,7 +964,7 @@ internal static class NetworkCommands
         try
         {
             var stone = ZDOMan.instance.GetZDO(stoneId);
-            string group = stone?.GetString("baseprotection_group", "") ?? "";
+            string group = stone?.GetString(FieldRegistry.GroupKey, "") ?? "";
             if (!IsStone(stone) || group.Length == 0)
             {
                 Reply(sender, "Approvals require a linked runestone field.");
@@ -979,27 +979,27 @@ internal static class NetworkCommands
             }
 
             var members = FieldRegistry.GetAllStoneZdos()
-                .Where(z => z.GetString("baseprotection_group", "") == group)
-                .OrderBy(z => z.GetInt("baseprotection_order", -1))
+                .Where(z => z.GetString(FieldRegistry.GroupKey, "") == group)
+                .OrderBy(z => z.GetInt(FieldRegistry.OrderKey, -1))
                 .ToArray();
             // A valid field has 2 to 8 stones, includes the chosen stone, and has non-negative,
             // distinct order indices.
             if (members.Length < 2 || members.Length > 8 ||
                 !members.Any(z => z.m_uid == stoneId) ||
-                members.Any(z => z.GetInt("baseprotection_order", -1) < 0) ||
-                members.Select(z => z.GetInt("baseprotection_order", -1)).Distinct().Count() != members.Length)
+                members.Any(z => z.GetInt(FieldRegistry.OrderKey, -1) < 0) ||
+                members.Select(z => z.GetInt(FieldRegistry.OrderKey, -1)).Distinct().Count() != members.Length)
             {
                 Reply(sender, "This field has invalid runestone data.");
                 return;
             }
 
             long fieldOwner = members[0].GetLong(ZDOVars.s_creator, 0L);
-            bool active = members[0].GetInt("baseprotection_active", 1) != 0;
+            bool active = members[0].GetInt(FieldRegistry.ActiveKey, 1) != 0;
             // The owner cannot approve their own field. Mixed creators or mixed active flags also
             // make the field invalid.
             if (fieldOwner == 0 || fieldOwner == playerId ||
                 members.Any(z => z.GetLong(ZDOVars.s_creator, 0L) != fieldOwner ||
-                    (z.GetInt("baseprotection_active", 1) != 0) != active))
+                    (z.GetInt(FieldRegistry.ActiveKey, 1) != 0) != active))
             {
                 Reply(sender, "Only another builder can approve a valid field.");
                 return;
@@ -1108,8 +1108,8 @@ internal static class NetworkCommands
                 return;
             }
 
-            string sourceGroup = source!.GetString("baseprotection_group", "");
-            string targetGroup = target.GetString("baseprotection_group", "");
+            string sourceGroup = source!.GetString(FieldRegistry.GroupKey, "");
+            string targetGroup = target.GetString(FieldRegistry.GroupKey, "");
             if (sourceGroup.Length > 0 && targetGroup.Length > 0)
             {
                 Reply(sender, "Both stones are already linked. Select an unlinked stone to add to a field.");
@@ -1127,8 +1127,8 @@ internal static class NetworkCommands
 
             var allStones = FieldRegistry.GetAllStoneZdos();
             var members = !string.IsNullOrEmpty(sourceGroup)
-                ? allStones.Where(z => z.GetString("baseprotection_group", "") == sourceGroup)
-                    .OrderBy(z => z.GetInt("baseprotection_order", -1)).ToList()
+                ? allStones.Where(z => z.GetString(FieldRegistry.GroupKey, "") == sourceGroup)
+                    .OrderBy(z => z.GetInt(FieldRegistry.OrderKey, -1)).ToList()
                 : new System.Collections.Generic.List<ZDO> { source! };
             // At most 7 existing members are allowed, so adding the target keeps a field at 8
             // stones.
@@ -1264,10 +1264,10 @@ internal static class NetworkCommands
         {
             var member = members[index];
             member.SetOwner(ZNet.GetUID());
-            member.Set("baseprotection_group", group);
-            member.Set("baseprotection_order", index);
-            member.Set("baseprotection_active", active ? 1 : 0);
-            member.Set("baseprotection_shape", shape);
+            member.Set(FieldRegistry.GroupKey, group);
+            member.Set(FieldRegistry.OrderKey, index);
+            member.Set(FieldRegistry.ActiveKey, active ? 1 : 0);
+            member.Set(FieldRegistry.ShapeKey, shape);
         }
     }
 
@@ -1281,18 +1281,18 @@ internal static class NetworkCommands
         try
         {
             var all = FieldRegistry.GetAllStoneZdos();
-            var members = all.Where(z => z.GetString("baseprotection_group", "") == group)
-                .OrderBy(z => z.GetInt("baseprotection_order", -1)).ToList();
+            var members = all.Where(z => z.GetString(FieldRegistry.GroupKey, "") == group)
+                .OrderBy(z => z.GetInt(FieldRegistry.OrderKey, -1)).ToList();
             InvalidateApprovals(members);
             if (members.Count < 2)
             {
                 foreach (var member in members)
                 {
                     member.SetOwner(ZNet.GetUID());
-                    member.Set("baseprotection_group", "");
-                    member.Set("baseprotection_order", -1);
-                    member.Set("baseprotection_active", 0);
-                    member.Set("baseprotection_shape", "");
+                    member.Set(FieldRegistry.GroupKey, "");
+                    member.Set(FieldRegistry.OrderKey, -1);
+                    member.Set(FieldRegistry.ActiveKey, 0);
+                    member.Set(FieldRegistry.ShapeKey, "");
                 }
                 FieldRegistry.Refresh();
                 return;
@@ -1337,8 +1337,8 @@ internal static class NetworkCommands
                 Reply(sender, "Stand beside a draft stone to finish the field.");
                 return;
             }
-            string group = initial.GetString("baseprotection_group", "");
-            if (string.IsNullOrEmpty(group) || initial.GetInt("baseprotection_active", 1) != 0)
+            string group = initial.GetString(FieldRegistry.GroupKey, "");
+            if (string.IsNullOrEmpty(group) || initial.GetInt(FieldRegistry.ActiveKey, 1) != 0)
             {
                 Reply(sender, "This stone is not part of an unfinished draft.");
                 return;
@@ -1346,12 +1346,12 @@ internal static class NetworkCommands
 
             var allStones = FieldRegistry.GetAllStoneZdos();
             var members = allStones
-                .Where(z => z.GetString("baseprotection_group", "") == group)
-                .OrderBy(z => z.GetInt("baseprotection_order", -1))
+                .Where(z => z.GetString(FieldRegistry.GroupKey, "") == group)
+                .OrderBy(z => z.GetInt(FieldRegistry.OrderKey, -1))
                 .ToList();
             if (members.Count < 2 || members.Count > 8 ||
                 members.Any(z => z.GetLong(ZDOVars.s_creator, 0L) != playerId ||
-                    z.GetInt("baseprotection_active", 1) != 0))
+                    z.GetInt(FieldRegistry.ActiveKey, 1) != 0))
             {
                 Reply(sender, "The draft has invalid stone data.");
                 return;
@@ -1407,9 +1407,9 @@ internal static class NetworkCommands
                 Reply(sender, "Both stones must be different runestones that you placed.");
                 return;
             }
-            string group = draftStone.GetString("baseprotection_group", "");
-            if (group.Length == 0 || draftStone.GetInt("baseprotection_active", 1) != 0 ||
-                newStone.GetString("baseprotection_group", "").Length != 0)
+            string group = draftStone.GetString(FieldRegistry.GroupKey, "");
+            if (group.Length == 0 || draftStone.GetInt(FieldRegistry.ActiveKey, 1) != 0 ||
+                newStone.GetString(FieldRegistry.GroupKey, "").Length != 0)
             {
                 Reply(sender, "Select a draft stone, then Shift+E an unlinked stone.");
                 return;
@@ -1424,14 +1424,14 @@ internal static class NetworkCommands
 
             var allStones = FieldRegistry.GetAllStoneZdos();
             var members = allStones
-                .Where(z => z.GetString("baseprotection_group", "") == group)
-                .OrderBy(z => z.GetInt("baseprotection_order", -1)).ToList();
+                .Where(z => z.GetString(FieldRegistry.GroupKey, "") == group)
+                .OrderBy(z => z.GetInt(FieldRegistry.OrderKey, -1)).ToList();
             // At most 7 existing members are allowed, so the new stone brings the draft to at most
             // 8.
             if (members.Count < 2 || members.Count >= 8 ||
                 members.All(z => z.m_uid != draftStoneId) ||
                 members.Any(z => z.GetLong(ZDOVars.s_creator, 0L) != playerId ||
-                    z.GetInt("baseprotection_active", 1) != 0))
+                    z.GetInt(FieldRegistry.ActiveKey, 1) != 0))
             {
                 Reply(sender, "The draft is full or has invalid stone data.");
                 return;
@@ -1479,28 +1479,28 @@ internal static class NetworkCommands
                 Reply(sender, "Stand beside the stone to unlink it.");
                 return;
             }
-            string group = stone.GetString("baseprotection_group", "");
+            string group = stone.GetString(FieldRegistry.GroupKey, "");
             if (string.IsNullOrEmpty(group)) { Reply(sender, "This stone is not linked."); return; }
-            var members = FieldRegistry.GetAllStoneZdos().Where(z => z.GetString("baseprotection_group", "") == group)
-                .OrderBy(z => z.GetInt("baseprotection_order", -1)).ToArray();
+            var members = FieldRegistry.GetAllStoneZdos().Where(z => z.GetString(FieldRegistry.GroupKey, "") == group)
+                .OrderBy(z => z.GetInt(FieldRegistry.OrderKey, -1)).ToArray();
             var remaining = members.Where(member => member.m_uid != stoneId).ToArray();
             InvalidateApprovals(members);
             // The unlinked stone itself is cleared completely.
             stone.SetOwner(ZNet.GetUID());
-            stone.Set("baseprotection_group", "");
-            stone.Set("baseprotection_order", -1);
-            stone.Set("baseprotection_active", 0);
-            stone.Set("baseprotection_shape", "");
+            stone.Set(FieldRegistry.GroupKey, "");
+            stone.Set(FieldRegistry.OrderKey, -1);
+            stone.Set(FieldRegistry.ActiveKey, 0);
+            stone.Set(FieldRegistry.ShapeKey, "");
             // Two or more remaining stones stay a draft. A single leftover stone is unlinked as
             // well.
             if (remaining.Length >= 2) WriteGroup(remaining, group, false);
             else foreach (var member in remaining)
             {
                 member.SetOwner(ZNet.GetUID());
-                member.Set("baseprotection_group", "");
-                member.Set("baseprotection_order", -1);
-                member.Set("baseprotection_active", 0);
-                member.Set("baseprotection_shape", "");
+                member.Set(FieldRegistry.GroupKey, "");
+                member.Set(FieldRegistry.OrderKey, -1);
+                member.Set(FieldRegistry.ActiveKey, 0);
+                member.Set(FieldRegistry.ShapeKey, "");
             }
             FieldRegistry.Refresh();
             Reply(sender, remaining.Length < 2 ? "Field deactivated." :

@@ -145,13 +145,13 @@ namespace BaseProtection.Plugin
                 }
                 else if (zdo != null)
                 {
-                    var cachedGroup = zdo.GetString("baseprotection_group", "");
+                    var cachedGroup = zdo.GetString(FieldRegistry.GroupKey, "");
                     _selectedGroup = cachedGroup;
                     _selectedLinked = cachedGroup.Length != 0;
                     // A missing active key reads as 1, so only a linked stone with an explicit 0
                     // counts as a draft.
                     _selectedWasDraft = cachedGroup.Length != 0 &&
-                        zdo.GetInt("baseprotection_active", 1) == 0;
+                        zdo.GetInt(FieldRegistry.ActiveKey, 1) == 0;
                 }
             }
             if (_alignmentAnchor == ZDOID.None)
@@ -174,12 +174,12 @@ namespace BaseProtection.Plugin
             // The anchor may belong to another player; it then gives only an origin, and
             // _anchorStones stays empty.
             _anchorOwned = IsOwnedBy(anchor, Player.m_localPlayer?.GetPlayerID() ?? 0L);
-            _anchorGroup = anchor.GetString("baseprotection_group", "");
+            _anchorGroup = anchor.GetString(FieldRegistry.GroupKey, "");
             _anchorStones = Array.Empty<BaseProtection.Core.Point2>();
             // The shape stored on the anchor wins, and the registry outline is the fallback; an
             // empty outline leaves no corner stones.
             if (_anchorOwned && _anchorGroup.Length != 0 &&
-                (FieldRegistry.TryDecodeShape(anchor.GetString("baseprotection_shape", ""),
+                (FieldRegistry.TryDecodeShape(anchor.GetString(FieldRegistry.ShapeKey, ""),
                      out var outline) ||
                  FieldRegistry.TryGetGroupOutline(_anchorGroup, out outline)) &&
                 outline.Length != 0)
@@ -399,9 +399,9 @@ namespace BaseProtection.Plugin
         public string GetHoverText()
         {
             var zdo = _view?.GetZDO();
-            var group = zdo?.GetString("baseprotection_group", "") ?? "";
+            var group = zdo?.GetString(FieldRegistry.GroupKey, "") ?? "";
             var draft = zdo != null && group.Length != 0 &&
-                zdo.GetInt("baseprotection_active", 1) == 0;
+                zdo.GetInt(FieldRegistry.ActiveKey, 1) == 0;
             var state = zdo == null ? "Loading" :
                 group.Length == 0 ? "Unlinked" :
                 draft ? "Draft" : "Active";
@@ -428,7 +428,7 @@ namespace BaseProtection.Plugin
                     KeyPrompt(UseKey) + " Set Ctrl snap anchor (alignment only)";
                 // A consent list that fails to parse counts as no approval.
                 var consented = BaseProtection.Core.CreatorConsent.TryParse(
-                        zdo.GetString("baseprotection_consents", ""),
+                        zdo.GetString(FieldRegistry.ConsentKey, ""),
                         out var others) && others.Contains(localId);
                 if (draft)
                 {
@@ -475,8 +475,8 @@ namespace BaseProtection.Plugin
                 var selectedZdo = ZDOMan.instance.GetZDO(_selected);
                 if ((selectedZdo != null &&
                      !string.IsNullOrEmpty(
-                        selectedZdo.GetString("baseprotection_group", "")) &&
-                     selectedZdo.GetInt("baseprotection_active", 1) == 0) ||
+                        selectedZdo.GetString(FieldRegistry.GroupKey, "")) &&
+                     selectedZdo.GetInt(FieldRegistry.ActiveKey, 1) == 0) ||
                     (selectedZdo == null && _selectedWasDraft))
                 {
                     text += "\n" + KeyPrompt("Shift+" + UseKey) +
@@ -493,8 +493,8 @@ namespace BaseProtection.Plugin
             {
                 return text;
             }
-            var selectedGroup = selected.GetString("baseprotection_group", "");
-            var hoveredGroup = zdo.GetString("baseprotection_group", "");
+            var selectedGroup = selected.GetString(FieldRegistry.GroupKey, "");
+            var hoveredGroup = zdo.GetString(FieldRegistry.GroupKey, "");
             // Two different linked stones get no distance lines.
             if (selectedGroup.Length != 0 && hoveredGroup.Length != 0 &&
                 _selected != zdo.m_uid)
@@ -508,9 +508,9 @@ namespace BaseProtection.Plugin
             var otherZdo = draftZdo == zdo ? selected : zdo;
             var firstPosition = draftZdo.GetPosition();
             var lastPosition = firstPosition;
-            var savedGroup = draftZdo.GetString("baseprotection_group", "");
+            var savedGroup = draftZdo.GetString(FieldRegistry.GroupKey, "");
             if (FieldRegistry.TryDecodeShape(
-                    draftZdo.GetString("baseprotection_shape", ""),
+                    draftZdo.GetString(FieldRegistry.ShapeKey, ""),
                     out var stones) ||
                 (savedGroup.Length != 0 &&
                  FieldRegistry.TryGetGroupOutline(savedGroup, out stones)))
@@ -583,7 +583,7 @@ namespace BaseProtection.Plugin
                 }
                 else if (unlink && finishModifier &&
                          !string.IsNullOrEmpty(
-                             zdo.GetString("baseprotection_group", "")))
+                             zdo.GetString(FieldRegistry.GroupKey, "")))
                 {
                     NetworkCommands.RequestToggleConsent(zdo.m_uid);
                 }
@@ -612,12 +612,12 @@ namespace BaseProtection.Plugin
                 var selectedZdo = _selected == ZDOID.None ? null :
                     ZDOMan.instance?.GetZDO(_selected);
                 if (string.IsNullOrEmpty(
-                        zdo.GetString("baseprotection_group", "")) &&
+                        zdo.GetString(FieldRegistry.GroupKey, "")) &&
                     _selected != ZDOID.None &&
                     ((selectedZdo != null &&
                       !string.IsNullOrEmpty(
-                          selectedZdo.GetString("baseprotection_group", "")) &&
-                      selectedZdo.GetInt("baseprotection_active", 1) == 0) ||
+                          selectedZdo.GetString(FieldRegistry.GroupKey, "")) &&
+                      selectedZdo.GetInt(FieldRegistry.ActiveKey, 1) == 0) ||
                      (selectedZdo == null && _selectedWasDraft)))
                 {
                     // The source is saved before ClearLinkSelection wipes _selected. The pending
@@ -646,10 +646,10 @@ namespace BaseProtection.Plugin
                 return true;
             }
             var selected = ZDOMan.instance?.GetZDO(_selected);
-            var hoveredGroup = zdo.GetString("baseprotection_group", "");
+            var hoveredGroup = zdo.GetString(FieldRegistry.GroupKey, "");
             // When the selected ZDO is not loaded, the cached group and link state stand in.
             var selectedGroup = selected?.GetString(
-                "baseprotection_group", "") ?? _selectedGroup;
+                FieldRegistry.GroupKey, "") ?? _selectedGroup;
             var selectedLinked = selected == null
                 ? _selectedLinked
                 : selectedGroup.Length != 0;
@@ -674,7 +674,7 @@ namespace BaseProtection.Plugin
             var source2 = ZDOMan.instance?.GetZDO(_selected);
             var sourceUnlinked = source2 != null
                 ? string.IsNullOrEmpty(
-                    source2.GetString("baseprotection_group", ""))
+                    source2.GetString(FieldRegistry.GroupKey, ""))
                 : !_selectedLinked;
             // The pending target is the stone that ends up in the field and becomes the next
             // selection on success. An unlinked selection joining the hovered field becomes it; in

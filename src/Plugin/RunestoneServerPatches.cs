@@ -36,11 +36,11 @@ internal static class RunestoneDeserializedOwnershipPatch
         // consents.
         if (RunestoneZdoDataPatch.BecameStoneFromClient(__instance.m_uid))
         {
-            __instance.Set("baseprotection_group", "");
-            __instance.Set("baseprotection_order", -1);
-            __instance.Set("baseprotection_active", 0);
-            __instance.Set("baseprotection_shape", "");
-            __instance.Set("baseprotection_consents", "");
+            __instance.Set(FieldRegistry.GroupKey, "");
+            __instance.Set(FieldRegistry.OrderKey, -1);
+            __instance.Set(FieldRegistry.ActiveKey, 0);
+            __instance.Set(FieldRegistry.ShapeKey, "");
+            __instance.Set(FieldRegistry.ConsentKey, "");
         }
         // The ZDO ID's user part is not the sending peer's, so the stone was made under another
         // peer's ID and is destroyed.

@@ -97,13 +97,13 @@ internal static class StoneDestroyedPatch
         var zdo = __instance.GetZDO(uid);
         if (zdo == null || zdo.GetPrefab() != StoneAccess.StonePrefabHash)
             return;
-        string group = zdo.GetString("baseprotection_group", "");
+        string group = zdo.GetString(FieldRegistry.GroupKey, "");
         NetworkCommands.OnStoneDestroying(uid);
         __state = new DestroyedStone
         {
             Group = group,
             Owner = zdo.GetLong(ZDOVars.s_creator, 0L),
-            WasActive = zdo.GetInt("baseprotection_active", 1) != 0
+            WasActive = zdo.GetInt(FieldRegistry.ActiveKey, 1) != 0
         };
     }
 
