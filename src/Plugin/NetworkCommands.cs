@@ -683,7 +683,7 @@ internal static class NetworkCommands
                 RefundPosition = position + Vector3.up *
                     (piece?.m_returnResourceHeightOffset ?? 0f),
                 StoneCount = noRefund ? 0 :
-                    zdo.GetLong(ZDOVars.s_creator, 0L) == 0 ? 3 : 10,
+                    zdo.GetLong(ZDOVars.s_creator, 0L) == 0 ? 3 : BaseProtectionPlugin.StoneCost,
                 Cheated = zdo.GetInt(ZDOVars.s_cheated, 0) == 2 &&
                     !PlayerProfile.s_bypassCheatChecks,
                 SentAt = Time.time
@@ -1032,7 +1032,7 @@ internal static class NetworkCommands
                 Reply(sender, "Only an existing approval can be withdrawn from an active field.");
                 return;
             }
-            if (creators.Count >= 32)
+            if (creators.Count >= CreatorConsent.MaxCreators)
             {
                 Reply(sender, "This draft has reached its builder approval limit.");
                 return;
@@ -1129,7 +1129,7 @@ internal static class NetworkCommands
             var members = !string.IsNullOrEmpty(sourceGroup)
                 ? allStones.Where(z => z.GetString(FieldRegistry.GroupKey, "") == sourceGroup)
                     .OrderBy(z => z.GetInt(FieldRegistry.OrderKey, -1)).ToList()
-                : new System.Collections.Generic.List<ZDO> { source! };
+                : new List<ZDO> { source! };
             // At most 7 existing members are allowed, so adding the target keeps a field at 8
             // stones.
             if (members.All(z => z.m_uid != source!.m_uid) || members.Count >= 8 ||
@@ -1304,9 +1304,9 @@ internal static class NetworkCommands
             members = order.Select(index => members[index]).ToList();
             // Only a formerly active field whose stones all have the same creator as the recorded
             // owner may stay active.
-            bool conventionalFieldOwner = wasActive &&
+            bool ownerUnchanged = wasActive &&
                 members.All(z => z.GetLong(ZDOVars.s_creator, 0L) == owner);
-            bool activeValid = conventionalFieldOwner &&
+            bool activeValid = ownerUnchanged &&
                 ValidateProposal(group, owner, members, all) == null;
             WriteGroup(members, group, activeValid);
             FieldRegistry.Refresh();
@@ -1324,21 +1324,21 @@ internal static class NetworkCommands
         if (!RequireOwner(sender, out long playerId)) return;
         try
         {
-            var initial = ZDOMan.instance.GetZDO(stoneId);
-            if (!IsStone(initial) || initial!.GetLong(ZDOVars.s_creator, 0L) != playerId)
+            var stone = ZDOMan.instance.GetZDO(stoneId);
+            if (!IsStone(stone) || stone!.GetLong(ZDOVars.s_creator, 0L) != playerId)
             {
                 Reply(sender, "You can only finish your own runestone field.");
                 return;
             }
-            var initialPosition = GetRequesterPosition(sender);
-            if (!initialPosition.HasValue ||
-                Vector3.Distance(initialPosition.Value, initial!.GetPosition()) > 6f)
+            var requesterPosition = GetRequesterPosition(sender);
+            if (!requesterPosition.HasValue ||
+                Vector3.Distance(requesterPosition.Value, stone!.GetPosition()) > 6f)
             {
                 Reply(sender, "Stand beside a draft stone to finish the field.");
                 return;
             }
-            string group = initial.GetString(FieldRegistry.GroupKey, "");
-            if (string.IsNullOrEmpty(group) || initial.GetInt(FieldRegistry.ActiveKey, 1) != 0)
+            string group = stone.GetString(FieldRegistry.GroupKey, "");
+            if (string.IsNullOrEmpty(group) || stone.GetInt(FieldRegistry.ActiveKey, 1) != 0)
             {
                 Reply(sender, "This stone is not part of an unfinished draft.");
                 return;
@@ -1414,9 +1414,9 @@ internal static class NetworkCommands
                 Reply(sender, "Select a draft stone, then Shift+E an unlinked stone.");
                 return;
             }
-            var newStonePosition = GetRequesterPosition(sender);
-            if (!newStonePosition.HasValue ||
-                Vector3.Distance(newStonePosition.Value, newStone.GetPosition()) > 6f)
+            var requesterPosition = GetRequesterPosition(sender);
+            if (!requesterPosition.HasValue ||
+                Vector3.Distance(requesterPosition.Value, newStone.GetPosition()) > 6f)
             {
                 Reply(sender, "Stand beside the new stone to add and finish the draft.");
                 return;
