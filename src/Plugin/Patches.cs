@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using BaseProtection.Core;
 using HarmonyLib;
 using UnityEngine;
 using UnityEngine.UI;
@@ -88,9 +89,8 @@ namespace BaseProtection.Plugin
         private static string _anchorGroup = "";
         private static bool _selectedLinked;
         private static bool _selectedWasDraft;
-        private static BaseProtection.Core.Point2 _alignmentOrigin;
-        private static BaseProtection.Core.Point2[] _anchorStones =
-            Array.Empty<BaseProtection.Core.Point2>();
+        private static Point2 _alignmentOrigin;
+        private static Point2[] _anchorStones = Array.Empty<Point2>();
         private static ZDOMan _selectionWorld;
         private static ZDOMan _alignmentWorld;
         private static ZDOMan _placementWorld;
@@ -98,13 +98,9 @@ namespace BaseProtection.Plugin
         /// At most the two most recent stones placed by the local player in the current world,
         /// oldest first; _placedPoints mirrors their positions.
         /// </summary>
-        private static readonly
-            System.Collections.Generic.List<(ZDOID Uid,
-            BaseProtection.Core.Point2 Position)> _placedStones =
-                new System.Collections.Generic.List<(ZDOID,
-            BaseProtection.Core.Point2)>();
-        private static BaseProtection.Core.Point2[] _placedPoints =
-            Array.Empty<BaseProtection.Core.Point2>();
+        private static readonly List<(ZDOID Uid, Point2 Position)> _placedStones =
+            new List<(ZDOID, Point2)>();
+        private static Point2[] _placedPoints = Array.Empty<Point2>();
         // A server reply may arrive after the player snaps elsewhere. The
         // revision shows whether the anchor changed while the reply was pending.
         private static int _anchorRevision;
@@ -169,13 +165,13 @@ namespace BaseProtection.Plugin
                 return;
             }
             var origin = anchor.GetPosition();
-            _alignmentOrigin = new BaseProtection.Core.Point2(origin.x, origin.z);
+            _alignmentOrigin = new Point2(origin.x, origin.z);
             _hasAlignmentOrigin = true;
             // The anchor may belong to another player; it then gives only an origin, and
             // _anchorStones stays empty.
             _anchorOwned = IsOwnedBy(anchor, Player.m_localPlayer?.GetPlayerID() ?? 0L);
             _anchorGroup = anchor.GetString(FieldRegistry.GroupKey, "");
-            _anchorStones = Array.Empty<BaseProtection.Core.Point2>();
+            _anchorStones = Array.Empty<Point2>();
             // The shape stored on the anchor wins, and the registry outline is the fallback; an
             // empty outline leaves no corner stones.
             if (_anchorOwned && _anchorGroup.Length != 0 &&
@@ -211,7 +207,7 @@ namespace BaseProtection.Plugin
                 _hasAlignmentOrigin = false;
                 _anchorOwned = false;
                 _anchorGroup = "";
-                _anchorStones = Array.Empty<BaseProtection.Core.Point2>();
+                _anchorStones = Array.Empty<Point2>();
             }
             // Increments even when the same stone is chosen again, so any anchor press during a
             // pending request counts as a change.
@@ -241,7 +237,7 @@ namespace BaseProtection.Plugin
             _hasAlignmentOrigin = false;
             _anchorOwned = false;
             _anchorGroup = "";
-            _anchorStones = Array.Empty<BaseProtection.Core.Point2>();
+            _anchorStones = Array.Empty<Point2>();
             _alignmentOrigin = default;
             _alignmentWorld = null;
             // The revision bump stops a pending reply from restoring an anchor that was cleared.
@@ -253,7 +249,7 @@ namespace BaseProtection.Plugin
             ClearLinkSelection();
             ClearAlignmentAnchor();
             _placedStones.Clear();
-            _placedPoints = Array.Empty<BaseProtection.Core.Point2>();
+            _placedPoints = Array.Empty<Point2>();
             _placementWorld = null;
         }
 
@@ -284,12 +280,12 @@ namespace BaseProtection.Plugin
         /// placements, and only if the anchor is one of them. Otherwise corners stay empty.
         /// </summary>
         internal static bool TryGetAlignmentAnchors(
-            out BaseProtection.Core.Point2 origin,
-            out BaseProtection.Core.Point2[] cornerStones)
+            out Point2 origin,
+            out Point2[] cornerStones)
         {
             UpdateSelectionCache();
             origin = _alignmentOrigin;
-            cornerStones = Array.Empty<BaseProtection.Core.Point2>();
+            cornerStones = Array.Empty<Point2>();
             if (_anchorOwned)
             {
                 if (_anchorGroup.Length != 0)
@@ -340,14 +336,14 @@ namespace BaseProtection.Plugin
             if (_placementWorld != ZDOMan.instance)
             {
                 _placedStones.Clear();
-                _placedPoints = Array.Empty<BaseProtection.Core.Point2>();
+                _placedPoints = Array.Empty<Point2>();
                 _placementWorld = ZDOMan.instance;
             }
             var position = zdo.GetPosition();
             // Re-placing the same ZDO replaces its entry. Example: placing A, B, C leaves [B, C].
             _placedStones.RemoveAll(stone => stone.Uid == zdo.m_uid);
             _placedStones.Add((zdo.m_uid,
-                new BaseProtection.Core.Point2(position.x, position.z)));
+                new Point2(position.x, position.z)));
             if (_placedStones.Count > 2)
             {
                 _placedStones.RemoveAt(0);
@@ -427,7 +423,7 @@ namespace BaseProtection.Plugin
                     "Placed by another player\n" +
                     KeyPrompt(UseKey) + " Set Ctrl snap anchor (alignment only)";
                 // A consent list that fails to parse counts as no approval.
-                var consented = BaseProtection.Core.CreatorConsent.TryParse(
+                var consented = CreatorConsent.TryParse(
                         zdo.GetString(FieldRegistry.ConsentKey, ""),
                         out var others) && others.Contains(localId);
                 if (draft)
@@ -671,10 +667,9 @@ namespace BaseProtection.Plugin
                     "stone to add to this field.");
                 return true;
             }
-            var source2 = ZDOMan.instance?.GetZDO(_selected);
-            var sourceUnlinked = source2 != null
+            var sourceUnlinked = selected != null
                 ? string.IsNullOrEmpty(
-                    source2.GetString(FieldRegistry.GroupKey, ""))
+                    selected.GetString(FieldRegistry.GroupKey, ""))
                 : !_selectedLinked;
             // The pending target is the stone that ends up in the field and becomes the next
             // selection on success. An unlinked selection joining the hovered field becomes it; in
@@ -735,13 +730,13 @@ namespace BaseProtection.Plugin
                     var selectedDraft = _pendingTarget;
                     // The snap anchor moves to the new draft only if the player did not set or
                     // clear an anchor while the reply was pending.
-                    var pointsSelected = _anchorRevision == _pendingAnchorRevision;
+                    var anchorUnchanged = _anchorRevision == _pendingAnchorRevision;
                     SelectForLink(selectedDraft);
                     // Forced after SelectForLink so the draft state holds even when the local ZDO
                     // is not loaded or not yet updated.
                     _selectedLinked = true;
                     _selectedWasDraft = true;
-                    if (pointsSelected)
+                    if (anchorUnchanged)
                     {
                         SetAlignmentAnchor(selectedDraft);
                     }
