@@ -301,8 +301,8 @@ internal static class RunestoneZdoDataPatch
             int length = packet.ReadInt();
             if (length < 0 || length > packet.Size() - packet.GetPos())
                 return false;
-            var zdo = packet.ReadByteArray(length);
-            if (zdo.Length != length)
+            var data = packet.ReadByteArray(length);
+            if (data.Length != length)
                 return false;
             if (!IsProtected(manager, id))
             {
@@ -311,7 +311,7 @@ internal static class RunestoneZdoDataPatch
                 filtered.Write(revision);
                 filtered.Write(timeCreated);
                 filtered.Write(position);
-                filtered.Write(zdo);
+                filtered.Write(data);
             }
         }
     }

@@ -159,11 +159,11 @@ internal static class StonePlacementAlignment
             if (ZoneSystem.instance != null &&
                 PlacementGhost.GetValue(player) is GameObject ghost &&
                 ghost.name.StartsWith(BaseProtectionPlugin.StonePrefabName, StringComparison.Ordinal) &&
-                RunestoneInteraction.TryGetAlignmentAnchors(out var anchor, out var group))
+                RunestoneInteraction.TryGetAlignmentAnchors(out var anchor, out var cornerStones))
             {
                 var cursor = new Point2(position.x, position.z);
                 bool cornerSnap = StoneAlignment.TrySnapCorner(
-                    anchor, group, cursor, BaseProtectionPlugin.Instance.MaxEdge.Value, out var aligned);
+                    anchor, cornerStones, cursor, BaseProtectionPlugin.Instance.MaxEdge.Value, out var aligned);
                 // Corner snap wins. Line snap is tried only when no corner fits.
                 if (cornerSnap || StoneAlignment.TrySnap(anchor, cursor, out aligned))
                 {

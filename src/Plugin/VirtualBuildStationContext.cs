@@ -106,11 +106,11 @@ namespace BaseProtection.Plugin
     {
         private static void Postfix(string name, ref CraftingStation __result)
         {
-            var stationName = VirtualBuildStationContext.Station;
+            var station = VirtualBuildStationContext.Station;
             // A field is only a fallback. A real station in range always wins, and the name must
             // match the requested one.
-            if (__result == null && stationName != null && stationName.m_name == name)
-                __result = stationName;
+            if (__result == null && station != null && station.m_name == name)
+                __result = station;
         }
     }
 
