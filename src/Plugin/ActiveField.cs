@@ -1,11 +1,5 @@
-using System;
 using BaseProtection.Core;
-using HarmonyLib;
-using Jotunn.Managers;
 using UnityEngine;
-using Component = UnityEngine.Component;
-using Math = System.Math;
-using Object = UnityEngine.Object;
 
 namespace BaseProtection.Plugin
 {

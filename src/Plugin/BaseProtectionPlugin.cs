@@ -1,7 +1,5 @@
 using System;
 using System.IO;
-using System.Linq;
-using System.Reflection;
 using BaseProtection.Core;
 using BepInEx;
 using BepInEx.Configuration;

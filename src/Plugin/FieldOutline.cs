@@ -1,11 +1,4 @@
-using System;
 using BaseProtection.Core;
-using HarmonyLib;
-using Jotunn.Managers;
-using UnityEngine;
-using Component = UnityEngine.Component;
-using Math = System.Math;
-using Object = UnityEngine.Object;
 
 namespace BaseProtection.Plugin
 {

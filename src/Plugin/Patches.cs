@@ -1,12 +1,8 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using BaseProtection.Core;
 using HarmonyLib;
 using UnityEngine;
-using UnityEngine.UI;
-using BepInEx.Bootstrap;
-using Object = UnityEngine.Object;
 
 namespace BaseProtection.Plugin
 {

@@ -4,11 +4,6 @@ using System.Reflection;
 using System.Reflection.Emit;
 using BaseProtection.Core;
 using HarmonyLib;
-using Jotunn.Configs;
-using Jotunn.Entities;
-using Jotunn.Extensions;
-using Jotunn.Managers;
-using Jotunn.Utils;
 using UnityEngine;
 
 namespace BaseProtection.Plugin;

@@ -1,14 +1,10 @@
-using BaseProtection.Core;
 using BepInEx.Configuration;
 using HarmonyLib;
 using Jotunn.Configs;
 using Jotunn.Managers;
-using Jotunn.Utils;
 using UnityEngine;
-using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 using System;
-using System.Linq;
 
 namespace BaseProtection.Plugin
 {

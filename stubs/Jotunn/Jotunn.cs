@@ -18,12 +18,6 @@ namespace Jotunn
     }
 }
 
-namespace Jotunn.Extensions
-{
-    /// <summary>Named by a using directive of the plugin; nothing of it is called.</summary>
-    public static class GameObjectExtensions { }
-}
-
 namespace Jotunn.Utils
 {
     public enum CompatibilityLevel { NotEnforced, VersionCheckOnly, EveryoneMustHaveMod, ClientMustHaveMod, ServerMustHaveMod }

@@ -1,5 +1,5 @@
 // Stand-in for Unity's value types, clock, input, logging and rendering components
-// (UnityEngine, UnityEngine.Rendering, UnityEngine.SceneManagement, UnityEngine.UI, TMPro).
+// (UnityEngine, UnityEngine.Rendering, UnityEngine.UI, TMPro).
 // Renderers only hold their settings: no renderer is rebuilt.
 using System;
 using System.Collections.Generic;
@@ -194,12 +194,6 @@ namespace UnityEngine
 namespace UnityEngine.Rendering
 {
     public enum ShadowCastingMode { Off, On }
-}
-
-namespace UnityEngine.SceneManagement
-{
-    /// <summary>Named by a using directive of the plugin; nothing of it is called.</summary>
-    public static class SceneManager { }
 }
 
 namespace UnityEngine.UI
