@@ -865,7 +865,7 @@ internal static class NetworkCommands
         _registered?.InvokeRoutedRPC(recipient, ReplyRpc, text);
     }
 
-    private static bool TryGetOwner(long sender, out long playerId)
+    private static bool TryGetPlayerId(long sender, out long playerId)
     {
         playerId = 0;
         if (ZNet.instance == null || !ZNet.instance.IsServer() ||
@@ -901,9 +901,9 @@ internal static class NetworkCommands
         return null;
     }
 
-    private static bool RequireOwner(long sender, out long playerId)
+    private static bool RequirePlayerId(long sender, out long playerId)
     {
-        if (TryGetOwner(sender, out playerId)) return true;
+        if (TryGetPlayerId(sender, out playerId)) return true;
         BaseProtectionPlugin.Instance.LogWarning($"Runestone request from peer {sender} has no player ID.");
         Reply(sender, "The host could not identify your player. Rejoin and try again.");
         return false;
@@ -959,7 +959,7 @@ internal static class NetworkCommands
 
     private static void OnConsent(long sender, ZDOID stoneId)
     {
-        if (!RequireOwner(sender, out long playerId)) return;
+        if (!RequirePlayerId(sender, out long playerId)) return;
 
         try
         {
@@ -1091,7 +1091,7 @@ internal static class NetworkCommands
     private static void OnLink(long sender, ZDOID sourceId, ZDOID targetId)
     {
         BaseProtectionPlugin.Instance.LogInfo($"Received runestone link request from peer {sender}.");
-        if (!RequireOwner(sender, out long playerId)) return;
+        if (!RequirePlayerId(sender, out long playerId)) return;
         try
         {
             var source = ZDOMan.instance.GetZDO(sourceId);
@@ -1321,7 +1321,7 @@ internal static class NetworkCommands
 
     private static void OnFinalize(long sender, ZDOID stoneId)
     {
-        if (!RequireOwner(sender, out long playerId)) return;
+        if (!RequirePlayerId(sender, out long playerId)) return;
         try
         {
             var stone = ZDOMan.instance.GetZDO(stoneId);
@@ -1395,7 +1395,7 @@ internal static class NetworkCommands
 
     private static void OnFinishWithStone(long sender, ZDOID draftStoneId, ZDOID newStoneId)
     {
-        if (!RequireOwner(sender, out long playerId)) return;
+        if (!RequirePlayerId(sender, out long playerId)) return;
         try
         {
             var draftStone = ZDOMan.instance.GetZDO(draftStoneId);
@@ -1464,7 +1464,7 @@ internal static class NetworkCommands
 
     private static void OnUnlink(long sender, ZDOID stoneId)
     {
-        if (!RequireOwner(sender, out long playerId)) return;
+        if (!RequirePlayerId(sender, out long playerId)) return;
         try
         {
             var stone = ZDOMan.instance.GetZDO(stoneId);

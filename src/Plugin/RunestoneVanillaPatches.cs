@@ -26,7 +26,7 @@ internal static class RunestoneRemovePatch
 [HarmonyPatch(typeof(WearNTear), nameof(WearNTear.Remove), new[] { typeof(bool) })]
 internal static class RunestoneRemoveRoutingPatch
 {
-    [System.ThreadStatic]
+    [ThreadStatic]
     internal static bool RequestRejected;
 
     // Turns a local remove into a server request and never runs vanilla Remove. RequestRejected
