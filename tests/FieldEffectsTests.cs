@@ -1,6 +1,5 @@
 using System.Linq;
 using BaseProtection.Core;
-using BaseProtection.Plugin;
 using UnityEngine;
 using Xunit;
 

@@ -1,5 +1,4 @@
 using System.Linq;
-using BaseProtection.Core;
 using BaseProtection.Plugin;
 using UnityEngine;
 using Xunit;

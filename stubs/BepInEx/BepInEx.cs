@@ -3,7 +3,6 @@
 // UnpatchSelf over Lib.Harmony.
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
